@@ -176,7 +176,7 @@ internal sealed class Shell : Form
     {
         Uri u;
         if (!Uri.TryCreate(uri, UriKind.Absolute, out u)) return false;
-        if (u.Scheme != "http" && u.Scheme != "https") return false;
+        if (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps) return false;
         return u.Host != "127.0.0.1" && u.Host != "localhost";
     }
 
